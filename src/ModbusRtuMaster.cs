@@ -71,7 +71,7 @@ namespace ModbusLink.SerialPort {
             } catch (Exception ex) {
                 // Argument and port-state failures are also reported as CommunicationError rather
                 // than thrown.
-                return ModbusResponse<bool>.CommunicationError(ex, null);
+                return ModbusResponse<bool>.CommunicationError(ex, sendBytes);
             }
         }
 
@@ -120,7 +120,7 @@ namespace ModbusLink.SerialPort {
                 // The values returned are the ones sent, not values read back from the device.
                 return ModbusResponse<bool>.Success(request.DataValues, sendBytes, response);
             } catch (Exception ex) {
-                return ModbusResponse<bool>.CommunicationError(ex, null);
+                return ModbusResponse<bool>.CommunicationError(ex, sendBytes);
             }
         }
 
@@ -164,7 +164,7 @@ namespace ModbusLink.SerialPort {
                 var values = ParseRegisterData<T>(response, 3, totalRegisters);
                 return ModbusResponse<T>.Success(values, sendBytes, response);
             } catch (Exception ex) {
-                return ModbusResponse<T>.CommunicationError(ex, null);
+                return ModbusResponse<T>.CommunicationError(ex, sendBytes);
             }
         }
 
@@ -206,7 +206,7 @@ namespace ModbusLink.SerialPort {
                 var values = ParseRegisterData<T>(response, 3, totalRegisters);
                 return ModbusResponse<T>.Success(values, sendBytes, response);
             } catch (Exception ex) {
-                return ModbusResponse<T>.CommunicationError(ex, null);
+                return ModbusResponse<T>.CommunicationError(ex, sendBytes);
             }
         }
 
@@ -262,7 +262,7 @@ namespace ModbusLink.SerialPort {
                 // Register writes return no values on success.
                 return ModbusResponse<T>.Success(null, sendBytes, response);
             } catch (Exception ex) {
-                return ModbusResponse<T>.CommunicationError(ex, null);
+                return ModbusResponse<T>.CommunicationError(ex, sendBytes);
             }
         }
 

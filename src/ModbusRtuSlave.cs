@@ -152,8 +152,8 @@ namespace ModbusLink.SerialPort
                             }
                             else
                             {
-                                // 找不到帧头地址匹配或者不完整，丢弃首字节避免死循环
-                                if (buffer.Count > 0 && buffer[0] != _deviceAddress && buffer[0] != 0)
+                                // 帧头地址不匹配，或候选帧不可能成帧(frame 为 null)，丢弃首字节后立即尝试后续字节
+                                if (frame == null || buffer.Count > 0 && buffer[0] != _deviceAddress && buffer[0] != 0)
                                 {
                                     buffer.RemoveAt(0);
                                 }
@@ -192,7 +192,8 @@ namespace ModbusLink.SerialPort
         private bool TryExtractFrame(List<byte> buffer, out byte[]? frame)
         {
             // On every false return the buffer is left untouched. ListenLoop alone decides what to
-            // drop.
+            // drop. frame is null when the candidate cannot be a frame, and empty while it may still
+            // be one.
             frame = Array.Empty<byte>();
             if (buffer.Count < 2) return false;
 
@@ -224,6 +225,7 @@ namespace ModbusLink.SerialPort
             {
                 // Any other function code is rejected here, so it never reaches ProcessRequest's
                 // illegal-function reply.
+                frame = null;
                 return false; // 不支持的功能码或无效帧头，交由外部主循环处理
             }
 
@@ -240,6 +242,7 @@ namespace ModbusLink.SerialPort
             if (!VerifyCrc16(candidate))
             {
                 // 帧 CRC 校验失败，可能是残留噪声，不要一次性丢弃完整长度，避免误删真实数据帧
+                frame = null;
                 return false;
             }
 
