@@ -405,9 +405,10 @@ namespace ModbusLink.SerialPort {
                     var startTime = DateTime.Now;
 
                     // ReadTimeout is the total deadline in milliseconds for the whole reply, not a
-                    // per-read limit. The port is polled every 10 ms, and the loop ends early once
-                    // a complete frame has arrived.
-                    while ((DateTime.Now - startTime).TotalMilliseconds < _serialPort.ReadTimeout) {
+                    // per-read limit; a negative value (-1) is infinite and waits for the reply. The
+                    // port is polled every 10 ms, and the loop ends early once a complete frame has
+                    // arrived.
+                    while (_serialPort.ReadTimeout < 0 || (DateTime.Now - startTime).TotalMilliseconds < _serialPort.ReadTimeout) {
                         if (_serialPort.BytesToRead > 0) {
                             byte[] buffer = new byte[_serialPort.BytesToRead];
                             int bytesRead = _serialPort.Read(buffer, 0, buffer.Length);

@@ -86,6 +86,8 @@ namespace ModbusLink.SerialPort
         {
             try
             {
+                // Dispose blocks on Stop, so the rest of Stop must not wait for the caller's
+                // synchronization context, such as a UI thread's.
                 await Task.Run(() =>
                 {
                     lock (_lockObject)
@@ -99,7 +101,7 @@ namespace ModbusLink.SerialPort
                         _cts = null;
                         _listenTask = null;
                     }
-                });
+                }).ConfigureAwait(false);
                 return new ModbusResponse("从站服务停止成功");
             }
             catch (Exception ex)
@@ -214,6 +216,14 @@ namespace ModbusLink.SerialPort
                 // 写入多线圈 / 写入多线寄存器：地址(1) + 功能码(1) + 起始地址(2) + 数量(2) + 字节数(1) + 数据(N) + CRC(2)
                 if (buffer.Count < 7) return false;
                 int byteCount = buffer[6];
+                int quantity = (buffer[4] << 8) | buffer[5];
+                // A byte count that disagrees with the quantity cannot be a frame; waiting for its
+                // bytes would hold back every request behind it.
+                if (byteCount != (fc == 0x0F ? (quantity + 7) / 8 : quantity * 2))
+                {
+                    frame = null;
+                    return false;
+                }
                 expectedFrameLength = 1 + 1 + 2 + 2 + 1 + byteCount + 2;
             }
             else if (fc >= 0x01 && fc <= 0x06)
@@ -294,20 +304,20 @@ namespace ModbusLink.SerialPort
                     case 0x10:
                         return await HandleWriteMultipleRegisters(request, deviceAddress);
                     default:
-                        return BuildExceptionResponse(functionCode, 0x01);
+                        return BuildExceptionResponse(functionCode, 0x01, deviceAddress);
                 }
             }
             catch (ArgumentOutOfRangeException)
             {
-                return BuildExceptionResponse(functionCode, 0x02);
+                return BuildExceptionResponse(functionCode, 0x02, deviceAddress);
             }
             catch (ArgumentException)
             {
-                return BuildExceptionResponse(functionCode, 0x03);
+                return BuildExceptionResponse(functionCode, 0x03, deviceAddress);
             }
             catch
             {
-                return BuildExceptionResponse(functionCode, 0x04);
+                return BuildExceptionResponse(functionCode, 0x04, deviceAddress);
             }
         }
 
@@ -483,7 +493,7 @@ namespace ModbusLink.SerialPort
             return addr == 0 ? Array.Empty<byte>() : resp;
         }
 
-        private byte[] BuildExceptionResponse(byte functionCode, byte exceptionCode)
+        private byte[] BuildExceptionResponse(byte functionCode, byte exceptionCode, byte addr)
         {
             byte[] resp = new byte[5];
             resp[0] = _deviceAddress;
@@ -494,7 +504,8 @@ namespace ModbusLink.SerialPort
             ushort checksum = CalculateCrc16(resp, 3);
             resp[3] = (byte)(checksum & 0xFF);
             resp[4] = (byte)(checksum >> 8);
-            return resp;
+            // 广播时不返回响应
+            return addr == 0 ? Array.Empty<byte>() : resp;
         }
 
         private ushort CalculateCrc16(byte[] data, int length)

@@ -55,6 +55,11 @@ public class MasterTests
 
         Assert.True(read.IsSuccess, read.Message);
         Assert.Equal(new ushort[] { 12, 15, 18 }, read.Values);
+
+        // -1 is an infinite read timeout, the default of a port handed in as a SerialPortStream.
+        line.MasterPort.ReadTimeout = -1;
+        var withoutDeadline = await line.Master.ReadInputRegisters(new ModbusRequest<ushort> { DeviceAdd = 1, StartAdd = 4, DataLen = 1 });
+        Assert.True(withoutDeadline.IsSuccess, withoutDeadline.Message);
     }
 
     [Fact]
@@ -93,5 +98,11 @@ public class MasterTests
         line.MasterPort.Write(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x01, 0x00, 0x00 }, 0, 8);
         var afterBadCrc = await line.Master.ReadHoldingRegisters(read);
         Assert.True(afterBadCrc.IsSuccess, afterBadCrc.Message);
+
+        // So is the head of a frame for this slave with a function code it does not frame, or
+        // with a byte count that disagrees with its quantity.
+        line.MasterPort.Write(new byte[] { 0x01, 0x07, 0x01, 0x10, 0x00, 0x00, 0x00, 0x01, 0xFF }, 0, 9);
+        var afterUnknownFunction = await line.Master.ReadHoldingRegisters(read);
+        Assert.True(afterUnknownFunction.IsSuccess, afterUnknownFunction.Message);
     }
 }

@@ -30,6 +30,20 @@ public class SlaveTests
         Assert.IsType<TimeoutException>(broadcast.Exception);
         var read = await line.Master.ReadHoldingRegisters(new ModbusRequest<ushort> { DeviceAdd = 7, StartAdd = 3, DataLen = 2 });
         Assert.Equal(new ushort[] { 8, 9 }, read.Values);
+        // Dispose from a thread whose context runs nothing while it is blocked, as a UI thread's.
+        var disposer = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            line.Slave.Dispose();
+        }) { IsBackground = true };
+        disposer.Start();
+        Assert.True(disposer.Join(TimeSpan.FromSeconds(5)), "Dispose deadlocked");
+        Assert.False(line.Slave.IsRunning);
+    }
+
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 
     [Fact]
