@@ -30,6 +30,7 @@ public class SlaveTests
         Assert.IsType<TimeoutException>(broadcast.Exception);
         var read = await line.Master.ReadHoldingRegisters(new ModbusRequest<ushort> { DeviceAdd = 7, StartAdd = 3, DataLen = 2 });
         Assert.Equal(new ushort[] { 8, 9 }, read.Values);
+
         // Dispose from a thread whose context runs nothing while it is blocked, as a UI thread's.
         var disposer = new Thread(() =>
         {
