@@ -493,7 +493,7 @@ namespace ModbusLink.SerialPort
             return addr == 0 ? Array.Empty<byte>() : resp;
         }
 
-        private byte[] BuildExceptionResponse(byte functionCode, byte exceptionCode, byte addr)
+        private byte[]? BuildExceptionResponse(byte functionCode, byte exceptionCode, byte addr)
         {
             byte[] resp = new byte[5];
             resp[0] = _deviceAddress;
@@ -501,11 +501,7 @@ namespace ModbusLink.SerialPort
             // becomes 0x83.
             resp[1] = (byte)(functionCode | 0x80);
             resp[2] = exceptionCode;
-            ushort checksum = CalculateCrc16(resp, 3);
-            resp[3] = (byte)(checksum & 0xFF);
-            resp[4] = (byte)(checksum >> 8);
-            // 广播时不返回响应
-            return addr == 0 ? Array.Empty<byte>() : resp;
+            return FinalizeResponse(resp, addr);
         }
 
         private ushort CalculateCrc16(byte[] data, int length)
