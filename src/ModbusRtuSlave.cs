@@ -392,16 +392,16 @@ namespace ModbusLink.SerialPort
         {
             ushort startAddress = (ushort)((request[2] << 8) | request[3]);
             ushort quantity = (ushort)((request[4] << 8) | request[5]);
-            ushort[] triggers = await _dataStore.ReadInputRegisters(startAddress, quantity);
-            int byteCount = triggers.Length * 2;
+            ushort[] registers = await _dataStore.ReadInputRegisters(startAddress, quantity);
+            int byteCount = registers.Length * 2;
             byte[] resp = new byte[3 + byteCount + 2];
             resp[0] = _deviceAddress;
             resp[1] = 0x04;
             resp[2] = (byte)byteCount;
-            for (int i = 0; i < triggers.Length; i++)
+            for (int i = 0; i < registers.Length; i++)
             {
-                resp[3 + i * 2] = (byte)(triggers[i] >> 8);
-                resp[4 + i * 2] = (byte)(triggers[i] & 0xFF);
+                resp[3 + i * 2] = (byte)(registers[i] >> 8);
+                resp[4 + i * 2] = (byte)(registers[i] & 0xFF);
             }
             return FinalizeResponse(resp, addr);
         }
