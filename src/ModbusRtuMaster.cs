@@ -239,8 +239,7 @@ namespace ModbusLink.SerialPort {
                         // high word first.
                         allRegisterValues.AddRange(ConvertToRegisters(value));
                     }
-                    var registerArray = allRegisterValues.ToArray();
-                    sendBytes = BuildWriteMultipleRegistersRequest(request.DeviceAdd, request.StartAdd, registerArray);
+                    sendBytes = BuildWriteMultipleRegistersRequest(request.DeviceAdd, request.StartAdd, allRegisterValues.ToArray());
                 }
 
                 // 发送请求并接收响应
@@ -514,7 +513,7 @@ namespace ModbusLink.SerialPort {
                     int regIndex = i * 2;
                     ushort high = (ushort)(response[startIndex + regIndex * 2] << 8 | response[startIndex + regIndex * 2 + 1]);
                     ushort low = (ushort)(response[startIndex + (regIndex + 1) * 2] << 8 | response[startIndex + (regIndex + 1) * 2 + 1]);
-                    int value = (int)(high << 16 | low);
+                    int value = high << 16 | low;
                     values[i] = (T)(object)value;
                 }
             } else if (typeof(T) == typeof(float)) {

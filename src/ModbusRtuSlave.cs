@@ -436,7 +436,6 @@ namespace ModbusLink.SerialPort
         {
             ushort startAddress = (ushort)((request[2] << 8) | request[3]);
             ushort quantity = (ushort)((request[4] << 8) | request[5]);
-            byte byteCount = request[6];
             bool[] coilsValues = new bool[quantity];
             for (int i = 0; i < quantity; i++)
             {
@@ -461,7 +460,6 @@ namespace ModbusLink.SerialPort
         {
             ushort startAddress = (ushort)((request[2] << 8) | request[3]);
             ushort quantity = (ushort)((request[4] << 8) | request[5]);
-            byte byteCount = request[6];
             ushort[] registersValues = new ushort[quantity];
             for (int i = 0; i < quantity; i++)
             {
