@@ -304,20 +304,20 @@ namespace ModbusLink.SerialPort
                     case 0x10:
                         return await HandleWriteMultipleRegisters(request, deviceAddress);
                     default:
-                        return BuildExceptionResponse(functionCode, 0x01, deviceAddress);
+                        return BuildExceptionResponse(functionCode, ModbusResponseStatus.IllegalFunction, deviceAddress);
                 }
             }
             catch (ArgumentOutOfRangeException)
             {
-                return BuildExceptionResponse(functionCode, 0x02, deviceAddress);
+                return BuildExceptionResponse(functionCode, ModbusResponseStatus.IllegalDataAddress, deviceAddress);
             }
             catch (ArgumentException)
             {
-                return BuildExceptionResponse(functionCode, 0x03, deviceAddress);
+                return BuildExceptionResponse(functionCode, ModbusResponseStatus.IllegalDataValue, deviceAddress);
             }
             catch
             {
-                return BuildExceptionResponse(functionCode, 0x04, deviceAddress);
+                return BuildExceptionResponse(functionCode, ModbusResponseStatus.SlaveDeviceFailure, deviceAddress);
             }
         }
 
@@ -491,14 +491,14 @@ namespace ModbusLink.SerialPort
             return addr == 0 ? Array.Empty<byte>() : resp;
         }
 
-        private byte[]? BuildExceptionResponse(byte functionCode, byte exceptionCode, byte addr)
+        private byte[]? BuildExceptionResponse(byte functionCode, ModbusResponseStatus exceptionCode, byte addr)
         {
             byte[] resp = new byte[5];
             resp[0] = _deviceAddress;
             // Setting the high bit of the function code marks the reply as an exception. 0x03
             // becomes 0x83.
             resp[1] = (byte)(functionCode | 0x80);
-            resp[2] = exceptionCode;
+            resp[2] = (byte)exceptionCode;
             return FinalizeResponse(resp, addr);
         }
 
